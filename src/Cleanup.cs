@@ -378,7 +378,7 @@ internal static class Cleanup {
     }
 
     // Uninstall entries of both hives and every registry view.
-    private static IEnumerable<Finding> InstalledApps() {
+    internal static IEnumerable<Finding> InstalledApps() {
         HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // On a 64-bit system both views are read, because 32-bit installers write under the
         // redirected view.

@@ -135,7 +135,7 @@ internal static class CleanupAdvice {
 
     private static string WhyBlocked(AppSpec app) {
         // A missing AppSpec is treated as prohibited, giving the strictest wording.
-        if (app == null || app.Verdict == ShieldVerdict.Prohibited) {
+        if (app == null || app.Verdict == ShieldVerdict.Kicked) {
             return "The Syphon Shield does not let the game run beside it and disconnects you while it is found.";
         }
         if (app.Verdict == ShieldVerdict.Warned) {
@@ -178,3 +178,5 @@ internal static class CleanupAdvice {
         return AdviceSeverity.Warning;
     }
 }
+
+internal enum AdviceSeverity { Blocked, Warning, Info }

@@ -296,7 +296,7 @@ internal sealed class CleanupWindow : Form
         // a visible scan or while an external uninstaller is running.
         bool ready = item != null && (!scanner.IsBusy || quietScan) && !externalUninstall;
         Advice advice = item == null ? null : CleanupAdvice.For(item);
-        string fallback = item == null ? "Choose an item" : item.Kind == FindingKind.Program ? "Uninstall app"
+        string fallback = item == null ? "Choose an item" : item.Kind == FindingKind.Installed ? "Uninstall app"
             : item.Kind == FindingKind.Remnant ? "Review leftovers"
             : item.Kind == FindingKind.CaptureDriver || item.Kind == FindingKind.LegacyDriver ? "Remove driver"
             : item.Running ? "Close program" : "Move to backup";
@@ -539,7 +539,7 @@ internal sealed class CleanupWindow : Form
         string location = finding.Kind == FindingKind.Remnant
             ? finding.Remnants.Length + (finding.Remnants.Length == 1 ? " leftover" : " leftovers")
                 + (finding.Remnants[0].Machine ? " (administrator)" : "")
-            : string.IsNullOrEmpty(finding.Path) ? (finding.Kind == FindingKind.Program ? "Windows Installed apps" : "Location unavailable")
+            : string.IsNullOrEmpty(finding.Path) ? (finding.Kind == FindingKind.Installed ? "Windows Installed apps" : "Location unavailable")
             : finding.Path;
         return new[] { finding.Name, finding.Activity.ToString(), finding.Status, location };
     }
@@ -562,7 +562,7 @@ internal sealed class CleanupWindow : Form
             if (ReviewRemnants(this, item.App, item.Remnants, extraFolder)) BeginScan(true);
             return;
         }
-        if (item.Kind == FindingKind.Program)
+        if (item.Kind == FindingKind.Installed)
         {
             // Capture products go through their vendor removal path, not the generic uninstaller.
             if (item.App.Name == "Npcap" || item.App.Name == "Win10Pcap")

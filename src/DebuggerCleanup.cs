@@ -9,6 +9,13 @@ using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
+// What Windows says of a driver service: its activity, and whether it is unknown as a service.
+internal struct ServiceState
+{
+    internal FindingActivity Activity;
+    internal bool Missing;
+}
+
 /// <summary>
 /// Adds driver-service, debugger-hook and shortcut leftovers to the findings. Each scan keeps only
 /// the findings it reaches, and existing findings are never removed.

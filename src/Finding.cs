@@ -41,3 +41,8 @@ internal sealed class Finding
         }
     }
 }
+
+// The order is the sort order of a product's rows: install, program file, drivers, then leftovers.
+internal enum FindingKind { Installed, ProgramFile, CaptureDriver, LegacyDriver, DebuggerDriver, Remnant }
+
+internal enum FindingActivity { Active, Inactive, Unknown }

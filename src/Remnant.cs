@@ -39,3 +39,5 @@ internal sealed class Remnant
         }
     }
 }
+
+internal enum RemnantKind { Folder, File, Registry, RegistryValue, DriverPackage }
