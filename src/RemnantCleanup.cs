@@ -23,15 +23,18 @@ internal static class RemnantCleanup {
         AppSpec app = CleanupCatalog.ForTitle(product);
         using (RegistryKey services = Cleanup.TryOpenSubKey(Registry.LocalMachine, ServicesKey)) {
             if (app == null || services == null) return false;
-            foreach (string name in services.GetSubKeyNames().Where(app.MatchesService)) {
-                using (RegistryKey service = Cleanup.TryOpenSubKey(services, name)) {
-                    bool missing;
-                    Cleanup.ReadServiceActivity(name, out missing);
-                    if (service != null && !IsNpcapServiceStub(service, missing)) return true;
-                }
-            }
+            return services.GetSubKeyNames().Where(app.MatchesService).Any(name => IsServiceStub(name) == false);
         }
-        return false;
+    }
+
+    // Null where no Services key of that name is there; else whether the key is only a stub.
+    private static bool? IsServiceStub(string service) {
+        using (RegistryKey key = Cleanup.TryOpenSubKey(Registry.LocalMachine, ServicesKey + "\\" + service)) {
+            if (key == null) return null;
+            bool missing;
+            Cleanup.ReadServiceActivity(service, out missing);
+            return IsNpcapServiceStub(key, missing);
+        }
     }
 
     internal static List<Remnant> Find(IEnumerable<Finding> apps, ICollection<AppSpec> running, ICollection<AppSpec> unreadable, string extraFolder) {
@@ -80,16 +83,9 @@ internal static class RemnantCleanup {
 
         AppSpec npcap = CleanupCatalog.ForTitle("Npcap");
         if (wanted(npcap)) {
-            foreach (string service in NpcapServiceNames) {
-                using (RegistryKey key = Cleanup.TryOpenSubKey(Registry.LocalMachine, ServicesKey + "\\" + service)) {
-                    if (key == null) continue;
-                    bool missing;
-                    Cleanup.ReadServiceActivity(service, out missing);
-                    if (IsNpcapServiceStub(key, missing)) {
-                        found.Add(new Remnant { App = npcap, Kind = RemnantKind.Registry, Path = ServicesKey + "\\" + service,
-                            Hive = RegistryHive.LocalMachine, View = native, Machine = true, ServiceName = service, CaptureService = service });
-                    }
-                }
+            foreach (string service in NpcapServiceNames.Where(name => IsServiceStub(name) == true)) {
+                found.Add(new Remnant { App = npcap, Kind = RemnantKind.Registry, Path = ServicesKey + "\\" + service,
+                    Hive = RegistryHive.LocalMachine, View = native, Machine = true, ServiceName = service, CaptureService = service });
             }
         }
 
