@@ -35,7 +35,7 @@ internal static class WinPcap {
                 + "Listed in installed apps: " + YesNo(AppListed) + "\r\n"
                 + "rpcapd daemon running: " + YesNo(DaemonRunning) + "\r\n"
                 + "Other capture product present: " + YesNo(OtherProductPresent) + "\r\n"
-                + "Removable by Shield Cleanup: " + YesNo(Removable) + "\r\n";
+                + "Removable by this tool: " + YesNo(Removable) + "\r\n";
         }
 
         private static string YesNo(bool value) { return value ? "yes" : "no"; }

@@ -24,6 +24,21 @@ public class ActionTests : Sandbox {
     }
 
     [Fact]
+    public void AWindowsInstallerAppIsUninstalledThroughItsRegisteredProductCode() {
+        const string code = "{12345678-ABCD-EF01-2345-6789ABCDEF01}", product = @"SOFTWARE\Classes\Installer\Products\87654321DCBA10FE32547698BADCFE10";
+        Key(Registry.LocalMachine, Cleanup.UninstallKey + @"\" + code, "DisplayName", "Wireshark 4.2.5",
+            "InstallLocation", Folder(Work, "Wireshark"), "WindowsInstaller", 1);
+        Finding app = Cleanup.Scan(null).Single();
+        Assert.Null(Cleanup.AppUninstaller(app));
+        Key(Registry.LocalMachine, product, "ProductName", "HxD Hex Editor");
+        Assert.Null(Cleanup.AppUninstaller(app));
+        Key(Registry.LocalMachine, product, "ProductName", "Wireshark 4.2.5");
+        ProcessStartInfo start = VendorRemoval.DebuggerUninstaller(app) ?? Cleanup.AppUninstaller(app);
+        Assert.Equal("msiexec.exe", Path.GetFileName(start.FileName));
+        Assert.Equal("/x " + code, start.Arguments, ignoreCase: true);
+    }
+
+    [Fact]
     public void CloseAsksOnlyTheProgramAtTheFoundPath() {
         string asked = Path.Combine(Folder(Work, "a"), "cheatengine"), other = Path.Combine(Folder(Work, "b"), "cheatengine");
         File.Copy("/bin/sleep", asked);

@@ -38,10 +38,10 @@ public class DriverTests : Sandbox {
             PumpUntil(() => ButtonIn(window, "Copy details").Enabled);
             ButtonIn(window, "Copy details").PerformClick();
             string details = Clipboard.GetText().Replace("\r\n", "\n");
-            Assert.StartsWith("Syphon Shield Cleanup\nLegacy NPF capture driver\nDriver needs review\n", details);
+            Assert.Contains("\nLegacy NPF capture driver\nDriver needs review\n", details);
             Assert.Contains("npf service registered: yes, state: Stopped\n", details);
             Assert.Contains("Driver file: " + WinPcap.DriverPath + " (not present)\n", details);
-            Assert.Contains("Removable by Shield Cleanup: no\n", details);
+            Assert.Contains("Removable by this tool: no\n", details);
         }
     }
 
