@@ -3,8 +3,9 @@
  * call fails (the program falls back to the profile's Downloads), client-area animations are on,
  * and no icon or cursor handle can be made (the window keeps the system pointer). The MSI query
  * does Windows Installer's work for InstalledProductName: it reads ProductName from the product's
- * SOFTWARE\Classes\Installer\Products registration in Mono's LocalMachine store. Built by stubs/build into one library: LD_PRELOAD serves kernel32,
- * which Mono maps to __Internal; the other DLL names resolve as lib<name>.so links to it. */
+ * SOFTWARE\Classes\Installer\Products registration in Mono's LocalMachine store. Built by
+ * stubs/build into one library: LD_PRELOAD serves kernel32, which Mono maps to __Internal; the
+ * other DLL names resolve as lib<name>.so links to it. */
 #include <stdint.h>
 #include <stddef.h>
 #include <stdio.h>
@@ -28,19 +29,16 @@ int32_t SHGetKnownFolderPath(const void *id, uint32_t flags, void *token, void *
 static int PackProductCode(const uint16_t *code, char *packed)
 {
     static const int groups[5][2] = { { 1, 8 }, { 10, 4 }, { 15, 4 }, { 20, 4 }, { 25, 12 } };
-    int count = 0;
-    if (code == NULL || code[0] != '{' || code[9] != '-' || code[14] != '-' || code[19] != '-' || code[24] != '-' ||
-        code[37] != '}' || code[38] != 0) return 0;
-    for (int index = 1; index < 37; index++) {
-        uint16_t digit = code[index];
-        if (index == 9 || index == 14 || index == 19 || index == 24) continue;
-        if (!((digit >= '0' && digit <= '9') || (digit >= 'a' && digit <= 'f') || (digit >= 'A' && digit <= 'F'))) return 0;
-    }
+    int count = 0, length = 0;
+    while (code != NULL && length < 39 && code[length] != 0) length++;
+    if (length != 38 || code[0] != '{' || code[9] != '-' || code[14] != '-' || code[19] != '-' || code[24] != '-' ||
+        code[37] != '}') return 0;
     for (int group = 0; group < 5; group++) {
         int start = groups[group][0], size = groups[group][1];
         for (int index = 0; index < size; index++) {
-            int from = group < 3 ? start + size - 1 - index : start + (index ^ 1);
-            packed[count++] = (char)(code[from] | 0x20);
+            uint16_t digit = code[group < 3 ? start + size - 1 - index : start + (index ^ 1)];
+            if (!((digit >= '0' && digit <= '9') || (digit >= 'a' && digit <= 'f') || (digit >= 'A' && digit <= 'F'))) return 0;
+            packed[count++] = (char)(digit | 0x20);
         }
     }
     packed[count] = 0;
