@@ -17,7 +17,7 @@ internal sealed class CleanupAdvicePanel : Control {
 	private enum PanelState { Scanning, AllClear, Idle, Advice }
 
 	private PanelState state = PanelState.Scanning;
-	private string contentKey = "scanning";
+	private string contentKey = "";
 	private Advice advice;
 	private string idleTitle = "";
 	private string idleBody = "";
@@ -204,6 +204,7 @@ internal sealed class CleanupAdvicePanel : Control {
 			// The clip is restored before the content is drawn, and the outline is drawn last so
 			// it sits over every fill.
 			g.Clip = previous;
+			previous.Dispose();
 			// The content starts below the header, the 2 px gold rule and a 16 px gap.
 			int top = header + CleanupLook.Px(2) + CleanupLook.Px(16);
 			Rectangle content = new Rectangle(inset, top, full.Width - 2 * inset, full.Bottom - inset - top);
@@ -267,6 +268,7 @@ internal sealed class CleanupAdvicePanel : Control {
 				g.FillRectangle(glow, pillRect);
 			}
 			g.Clip = previous;
+			previous.Dispose();
 			using (Pen line = new Pen(CleanupLook.GoldLine)) g.DrawPath(line, track);
 		}
 		top += slot.Height + CleanupLook.Px(16);
@@ -339,6 +341,7 @@ internal sealed class CleanupAdvicePanel : Control {
 				g.FillRectangle(edge, calloutBounds.X, calloutBounds.Y, bar, calloutBounds.Height);
 			}
 			g.Clip = previous;
+			previous.Dispose();
 			using (Pen rule = new Pen(style.Line)) g.DrawPath(rule, box);
 		}
 		TextRenderer.DrawText(g, advice.Headline, adviceHead,

@@ -32,6 +32,7 @@ internal sealed class CleanupWindow : Form
     bool started;
     bool externalUninstall;
     bool quietScan;
+    bool visibleRetry;
     bool reportOperation;
     bool updatingResults;
     bool restartRecommended;
@@ -88,7 +89,7 @@ internal sealed class CleanupWindow : Form
             if (scanner.IsBusy)
                 return;
             refresh.Stop();
-            BeginScan(false);
+            BeginScan(visibleRetry);
         };
         fadeIn.Tick += (sender, args) =>
         {
@@ -374,15 +375,16 @@ internal sealed class CleanupWindow : Form
     void BeginScan(bool showProgress = true)
     {
         // No scans start while an external uninstaller runs. A visible request made during a busy
-        // scan is retried 500 ms later; quiet requests are dropped.
+        // scan is retried visibly 500 ms later; quiet requests are dropped.
         if (externalUninstall)
             return;
         if (scanner.IsBusy)
         {
-            if (showProgress) QueueRefresh(500);
+            if (showProgress) { visibleRetry = true; QueueRefresh(500); }
             return;
         }
         refresh.Stop();
+        visibleRetry = false;
         // Quiet scans leave the buttons, status text and advice untouched.
         quietScan = !showProgress;
         if (showProgress)

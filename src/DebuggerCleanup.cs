@@ -50,7 +50,7 @@ internal static class DebuggerCleanup
         catch (UnauthorizedAccessException) { }
         catch (IOException) { }
 
-        try { AddHookFindings(found); }
+        try { AddHookFindings(found, present); }
         catch (System.Security.SecurityException) { }
         catch (UnauthorizedAccessException) { }
         catch (IOException) { }
@@ -234,7 +234,7 @@ internal static class DebuggerCleanup
         catch (ArgumentException) { return false; }
     }
 
-    static void AddHookFindings(List<Finding> found)
+    static void AddHookFindings(List<Finding> found, ICollection<AppSpec> present)
     {
         // Both registry views are scanned on a 64-bit OS, because 32-bit AeDebug and Image File
         // Execution Options hooks live in the WOW64 view.
@@ -249,6 +249,7 @@ internal static class DebuggerCleanup
                 if (software == null) { continue; }
                 foreach (var group in FindDebuggerHooks(software, @"SOFTWARE", RegistryHive.LocalMachine, view, true).GroupBy(item => item.App))
                 {
+                    if (present.Contains(group.Key)) { continue; }
                     MergeRemnantFinding(found, RemnantFinding(group.Key, group.ToList()));
                 }
             }
@@ -422,7 +423,7 @@ internal static class DebuggerCleanup
         int info = BitConverter.ToInt32(data, offset + 8);
         // The LinkInfo block must fit in the file, and its VolumeIDAndLocalBasePath flag (0x01)
         // must be set.
-        if (size < 32 || offset + size > data.Length || (info & 0x01) == 0) { return null; }
+        if (size < 32 || size > data.Length - offset || (info & 0x01) == 0) { return null; }
         string basePath, suffix;
         // A header size of 0x24 or more adds Unicode offsets at +28 and +32, which are preferred
         // over the ANSI offsets at +16 and +24.

@@ -28,6 +28,18 @@ public class ScanTests : Sandbox {
         Assert.Equal(Engine, remnant.App);
         Assert.Equal(leftover, remnant.Remnants.Single().Path);
         Assert.False(remnant.Remnants[0].Machine);
+
+        // A damaged shortcut whose LinkInfo size runs past the file is skipped; the check goes on.
+        byte[] link = new byte[108];
+        link[0] = 0x4C;
+        new byte[] { 0x01, 0x14, 0x02, 0, 0, 0, 0, 0, 0xC0, 0, 0, 0, 0, 0, 0, 0x46 }.CopyTo(link, 4);
+        link[20] = 0x02;
+        BitConverter.GetBytes(0x7FFFFFF0).CopyTo(link, 76);
+        link[80] = 0x1C;
+        link[84] = 0x01;
+        BitConverter.GetBytes(0x1000).CopyTo(link, 92);
+        File.WriteAllBytes(Path.Combine(extra, "damaged.lnk"), link);
+        Assert.Empty(DebuggerCleanup.FindShortcutLeftovers(extra, false, None));
     }
 
     [Fact]
@@ -68,7 +80,7 @@ public class ScanTests : Sandbox {
     }
 
     [Fact]
-    public void DebuggerLibrariesAreLeftoversOnlyWithoutTheirProgram() {
+    public void DebuggerLibrariesAndHooksAreLeftoversOnlyWithoutTheirProgram() {
         string folder = Folder(Home, "Downloads", "snapshot", "x64");
         FileAt(Path.Combine(folder, "x64dbg.dll"));
         FileAt(Path.Combine(folder, "x64bridge.dll"));
@@ -77,5 +89,7 @@ public class ScanTests : Sandbox {
 
         FileAt(Path.Combine(folder, "x64dbg.exe"));
         Assert.Empty(Leftovers());
+        Key(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AeDebug", "Debugger", @"""x64dbg.exe"" -a %ld");
+        Assert.Equal(FindingKind.ProgramFile, Cleanup.Scan(null).Single().Kind);
     }
 }

@@ -23,6 +23,8 @@ public class WindowTests : Sandbox {
 
     [Fact]
     public void StartingShowsTheWindowAndItsFirstCheckEndsAllClear() {
+        using (CleanupWindow fresh = new CleanupWindow())
+            Assert.Equal("Checking this PC. Installed apps, running programs and common folders are being read.", Advice(fresh).AccessibleName);
         using (CleanupWindow window = Started()) {
             Assert.Equal("No matching software found. Copy details for support if login still fails.", Status(window));
             Assert.Equal("AllClear", Advice(window).StateName);
